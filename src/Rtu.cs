@@ -133,9 +133,9 @@ namespace Communication
 
                                         // Bytes 1..4 arrive most significant first; reversing them
                                         // into temp makes BitConverter read them on a
-                                        // little-endian machine. Example: 00 01 00 00 gives 65536,
-                                        // so data is about 1.0000153.
-                                        double data = BitConverter.ToInt32(temp, 0) / 65535.0;
+                                        // little-endian machine. The number has 16 fraction bits:
+                                        // 00 01 00 00 gives 65536, so data is 1.
+                                        double data = BitConverter.ToInt32(temp, 0) / 65536.0;
                                         _oneFrameByte.Add(recvData[0]);
                                         _oneFrameByte.Add(recvData[1]);
                                         _oneFrameByte.Add(recvData[2]);

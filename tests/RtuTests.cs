@@ -101,11 +101,12 @@ namespace Communication.Tests
             Assert.True(Connect());
             Write(0xdb, 0x00, 0x01, 0x00, 0x00, 0xee);
             Write(0xda, 0x00, 0x01, 0x00, 0x00, 0xef);
-            Write(0xda, 0x00, 0x01, 0x00, 0x00, 0xee);
+            Write(0xda, 0x00, 0x02, 0x80, 0x00, 0xee);
+            Write(0xda, 0xff, 0xff, 0x00, 0x00, 0xee);
             Thread.Sleep(100);
             Close();
-            Assert.Equal(1.0, Assert.Single(_values), 4);
-            Assert.Equal(new byte[] { 0xda, 0x00, 0x01, 0x00, 0x00, 0xee }, _frames[0]);
+            Assert.Equal(new[] { 2.5, -1.0 }, _values);
+            Assert.Equal(new byte[] { 0xda, 0x00, 0x02, 0x80, 0x00, 0xee }, _frames[0]);
         }
 
         [Fact]
@@ -137,7 +138,7 @@ namespace Communication.Tests
             Write(0xda, 0x00, 0x02, 0x00, 0x00, 0xee);
             Thread.Sleep(100);
             Close();
-            Assert.Equal(2.0, _values.Last(), 4);
+            Assert.Equal(2.0, _values.Last());
         }
     }
 }
