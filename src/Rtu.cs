@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Windows.Threading;
@@ -73,6 +74,7 @@ namespace Communication
                 // Closing first lets the new settings take effect when connecting again.
                 if (_serialPort.IsOpen)
                 {
+                    revThread.Abort();
                     _serialPort.Close();
                 }
 
@@ -81,7 +83,7 @@ namespace Communication
                 _serialPort.DataBits = _serialInfo.DataBit;
                 _serialPort.StopBits = _serialInfo.StopBits;
                 _serialPort.Parity = _serialInfo.Parity;
-                // Every successful connect starts another reader thread.
+                // Every successful connect starts a reader thread; the previous one was stopped above.
                 revThread = new Thread(Readdata);
 
                 _serialPort.Open();
@@ -100,71 +102,88 @@ namespace Communication
         private void Readdata()
         {
             int Num = 0;
+            List<byte> recvBytes = new List<byte>(); //未成帧的数据
             while (true)
             {
-                if (_serialPort.IsOpen)
-                {//串口开了
-                    // BytesToRead is nonzero whenever data is waiting. Each read takes everything
-                    // buffered, so a frame is decoded only when it starts at the front of the
-                    // batch; later frames in the same batch are not checked.
-                    if (Convert.ToBoolean(_serialPort.BytesToRead))
-                    {
-                        Num = _serialPort.BytesToRead;
-                        if (Num >= 1)
+                try
+                {
+                    if (_serialPort.IsOpen)
+                    {//串口开了
+                        // BytesToRead is nonzero whenever data is waiting. Each read takes everything
+                        // buffered; bytes short of a whole frame wait in recvBytes for the next read.
+                        if (Convert.ToBoolean(_serialPort.BytesToRead))
                         {
-                            recevCnt += Num;  //接收字节数
-                            byte[] recvData = new byte[Num]; //保存串口接收数据
-                            byte[] oneFrame = new byte[6]; //一帧数据
-
-                            try
+                            Num = _serialPort.BytesToRead;
+                            if (Num >= 1)
                             {
-                                _serialPort.Read(recvData, 0, Num);
+                                recevCnt += Num;  //接收字节数
+                                byte[] recvData = new byte[Num]; //保存串口接收数据
+                                byte[] oneFrame = new byte[6]; //一帧数据
 
-                                //帧类型判断
-                                if (recvData.Length >= 6 && recvData[0] == 0xda)
+                                try
                                 {
-                                    if (recvData[5] == 0xee)
+                                    _serialPort.Read(recvData, 0, Num);
+                                    recvBytes.AddRange(recvData);
+
+                                    //帧类型判断
+                                    while (recvBytes.Count >= 6)
                                     {
-                                        //读取数据
-                                        byte[] temp = new byte[4];
-                                        //大小端
-                                        temp[0] = recvData[4]; temp[1] = recvData[3];
-                                        temp[2] = recvData[2]; temp[3] = recvData[1];
+                                        recvData = recvBytes.GetRange(0, 6).ToArray();
+                                        recvBytes.RemoveAt(0);
+                                        if (recvData.Length >= 6 && recvData[0] == 0xda)
+                                        {
+                                            if (recvData[5] == 0xee)
+                                            {
+                                                //读取数据
+                                                byte[] temp = new byte[4];
+                                                //大小端
+                                                temp[0] = recvData[4]; temp[1] = recvData[3];
+                                                temp[2] = recvData[2]; temp[3] = recvData[1];
 
-                                        // Bytes 1..4 arrive most significant first; reversing them
-                                        // into temp makes BitConverter read them on a
-                                        // little-endian machine. The number has 16 fraction bits:
-                                        // 00 01 00 00 gives 65536, so data is 1.
-                                        double data = BitConverter.ToInt32(temp, 0) / 65536.0;
-                                        _oneFrameByte.Add(recvData[0]);
-                                        _oneFrameByte.Add(recvData[1]);
-                                        _oneFrameByte.Add(recvData[2]);
-                                        _oneFrameByte.Add(recvData[3]);
-                                        _oneFrameByte.Add(recvData[4]);
-                                        _oneFrameByte.Add(recvData[5]);
-                                        // The list passed to the callback is shared and cleared
-                                        // right after the call, so a caller that keeps it must
-                                        // copy it first.
-                                        _parsing?.Invoke(data, _oneFrameByte);
-                                        // This count is written by the reader thread and read by
-                                        // the timer on the dispatcher thread.
-                                        _frameReceiveAll++;
-                                        _oneFrameByte.Clear();
+                                                // Bytes 1..4 arrive most significant first; reversing them
+                                                // into temp makes BitConverter read them on a
+                                                // little-endian machine. The number has 16 fraction bits:
+                                                // 00 01 00 00 gives 65536, so data is 1.
+                                                double data = BitConverter.ToInt32(temp, 0) / 65536.0;
+                                                _oneFrameByte.Add(recvData[0]);
+                                                _oneFrameByte.Add(recvData[1]);
+                                                _oneFrameByte.Add(recvData[2]);
+                                                _oneFrameByte.Add(recvData[3]);
+                                                _oneFrameByte.Add(recvData[4]);
+                                                _oneFrameByte.Add(recvData[5]);
+                                                // The list passed to the callback is shared and cleared
+                                                // right after the call, so a caller that keeps it must
+                                                // copy it first.
+                                                _parsing?.Invoke(data, _oneFrameByte);
+                                                // This count is written by the reader thread and read by
+                                                // the timer on the dispatcher thread.
+                                                _frameReceiveAll++;
+                                                _oneFrameByte.Clear();
+                                                recvBytes.RemoveRange(0, 5); //帧的其余字节
+                                            }
+
+                                        }
                                     }
-
                                 }
-                            }
-                            catch (TimeoutException)
-                            {
-                                ;
-                            }
+                                catch (TimeoutException)
+                                {
+                                    ;
+                                }
 
-                            if (recevCnt > 30000)
-                            {
-                                recevCnt = 0;
+                                if (recevCnt > 30000)
+                                {
+                                    recevCnt = 0;
+                                }
                             }
                         }
                     }
+                }
+                // The device is gone, or the port was closed under the reader.
+                catch (IOException)
+                {
+                }
+                catch (InvalidOperationException)
+                {
                 }
                 // A short sleep keeps the polling loop from spinning while no bytes are waiting.
                 Thread.Sleep(2);
@@ -177,13 +196,13 @@ namespace Communication
         {
             if (_serialPort.IsOpen)
             {
+                revThread.Abort();
                 _serialPort.Close();
                  timer.Stop();
                 // Both counters are reset together so the first rate after reconnecting starts
                 // from zero.
                 _frameReceiveAll = 0;
                 _preFrameReceiveAll = 0;
-                revThread.Abort();
             }
 
         }

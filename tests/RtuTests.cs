@@ -93,6 +93,16 @@ namespace Communication.Tests
             {
                 _window.Info.PortName = port;
             }
+            // Connecting again while connected leaves one reader, which gets both halves of each frame.
+            Assert.True(Connect());
+            Assert.True(Connect());
+            for (int i = 0; i < 6; i++)
+            {
+                Write(0xda, 0x00, 0x01);
+                Write(0x00, 0x00, 0xee);
+            }
+            Close();
+            Assert.Equal(6, _values.Count);
         }
 
         [Fact]
@@ -103,9 +113,11 @@ namespace Communication.Tests
             Write(0xda, 0x00, 0x01, 0x00, 0x00, 0xef);
             Write(0xda, 0x00, 0x02, 0x80, 0x00, 0xee);
             Write(0xda, 0xff, 0xff, 0x00, 0x00, 0xee);
+            Write(0xda, 0x00, 0x03);
+            Write(0x00, 0x00, 0xee, 0xda, 0x00, 0x04, 0x00, 0x00, 0xee);
             Thread.Sleep(100);
             Close();
-            Assert.Equal(new[] { 2.5, -1.0 }, _values);
+            Assert.Equal(new[] { 2.5, -1.0, 3.0, 4.0 }, _values);
             Assert.Equal(new byte[] { 0xda, 0x00, 0x02, 0x80, 0x00, 0xee }, _frames[0]);
         }
 
