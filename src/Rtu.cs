@@ -118,7 +118,6 @@ namespace Communication
                             {
                                 recevCnt += Num;  //接收字节数
                                 byte[] recvData = new byte[Num]; //保存串口接收数据
-                                byte[] oneFrame = new byte[6]; //一帧数据
 
                                 try
                                 {
