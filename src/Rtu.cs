@@ -109,9 +109,9 @@ namespace Communication
                 {
                     if (_serialPort.IsOpen)
                     {//串口开了
-                        // BytesToRead is nonzero whenever data is waiting. Each read takes everything
-                        // buffered; bytes short of a whole frame wait in recvBytes for the next read.
-                        if (Convert.ToBoolean(_serialPort.BytesToRead))
+                        // Each read takes everything buffered; bytes short of a whole frame wait in
+                        // recvBytes for the next read.
+                        if (_serialPort.BytesToRead > 0)
                         {
                             Num = _serialPort.BytesToRead;
                             if (Num >= 1)
